@@ -122,6 +122,23 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 			}
 		}
 
+		public void SetSite(object pUnkSite)
+		{
+			if (pUnkSite != null)
+			{
+				init();
+				m_pIWebBrowser2 = (IWebBrowser2)pUnkSite;
+				m_pDWebBrowserEvents2 = (DWebBrowserEvents2_Event)pUnkSite;
+				m_pDWebBrowserEvents2.BeforeNavigate2 += new DWebBrowserEvents2_BeforeNavigate2EventHandler(this.BeforeNavigate2);
+			}
+			else
+			{
+				if (m_pDWebBrowserEvents2 != null)
+					m_pDWebBrowserEvents2.BeforeNavigate2 -= new DWebBrowserEvents2_BeforeNavigate2EventHandler(this.BeforeNavigate2);
+				Release();
+			}
+		}
+
 		public void GetSite(ref Guid riid, out object ppvSite)
 		{
 			ppvSite = null;

@@ -1,0 +1,6 @@
+namespace Velrinia.Application.DownloadAcceleratorManager
+{
+	public interface IObserver
+	{
+	}
+}
