@@ -68,6 +68,7 @@ public class Tests
     {
         Registry.CurrentUser.CreateSubKey(KEY).SetValue("biDlFileExts", "ZIP mp3");
         Assert.False(loads("http://example.test/f.zip"));
+        Assert.Equal("Url=http://example.test/f.zip\r\n\r\n", readLog());
         Assert.True(loads("http://example.test/f.exe"));
 
         Registry.LocalMachine.CreateSubKey(KEY + @"\Bi\iexplore.exe").SetValue("int", 0);
