@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using SHDocVw;
 using Velrinia.Application.DownloadAcceleratorManager;
@@ -112,7 +113,7 @@ public class Tests
         bho.SetSite(window);
         GC.SuppressFinalize(bho);
         bho.GetSite(ref iunknown, out site);
-        Assert.Same(window, Marshal.GetObjectForIUnknown((IntPtr)site));
+        Assert.Same(window, site);
     }
 
     [Fact]
@@ -123,6 +124,13 @@ public class Tests
         Assert.True(handler.handleLink("http://example.test/b.zip", "", null, null));
         Assert.Equal("Url=http://example.test/a.zip\r\nInfo=line 1  line 2\r\nReferer=http://example.test/\r\nCookie=a=?\r\n\r\n"
             + "Url=http://example.test/b.zip\r\n\r\n", readLog());
+
+        // Links still queued while daman.exe isn't running go with the next one, which doesn't wait for ever.
+        File.WriteAllText(LinkHandler.OUTPUT_FILE_PATH, "Url=http://example.test/c.zip\r\n\r\n");
+        File.Delete(LOG);
+        Task<bool> handed = Task.Run(() => handler.handleLink("http://example.test/d.zip", null, null, null));
+        Assert.True(handed.Wait(10000) && handed.Result);
+        Assert.Equal("Url=http://example.test/c.zip\r\n\r\nUrl=http://example.test/d.zip\r\n\r\n", readLog());
     }
 
     [Fact]
@@ -141,5 +149,9 @@ public class Tests
         Assert.Equal("", readLog());
         Assert.True(handler.handleLinksString("http://example.test/\na=1\nhttp://example.test/1.zip\none"));
         Assert.Equal("Referer=http://example.test/\r\nCookie=a=1\r\n\r\nUrl=http://example.test/1.zip\r\nInfo=one\r\n\r\n", readLog());
+
+        File.Delete(LOG);
+        Assert.True(handler.handleLinksString("http://example.test/\na=1\nhttp://example.test/2.zip\ntwo\n"));
+        Assert.Equal("Referer=http://example.test/\r\nCookie=a=1\r\n\r\nUrl=http://example.test/2.zip\r\nInfo=two\r\n\r\n", readLog());
     }
 }

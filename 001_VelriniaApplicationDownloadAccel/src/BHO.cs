@@ -149,11 +149,11 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 
 				Marshal.QueryInterface(iPtr, ref riid, out punk);
 				Marshal.Release(iPtr);
-				Marshal.Release(iPtr);
 
 				if (!punk.Equals(IntPtr.Zero))
 				{
-					ppvSite = punk;
+					ppvSite = Marshal.GetObjectForIUnknown(punk);
+					Marshal.Release(punk);
 				}
 				else
 				{
@@ -188,7 +188,8 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 			// The "B" format gives the braced GUID that Browser Helper Objects subkeys use.
 			string guid = t.GUID.ToString("B");
 			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects");
-			key.CreateSubKey(guid);
+			key.CreateSubKey(guid).Close();
+			key.Close();
 		}
 
 		[ComUnregisterFunction()]
@@ -198,6 +199,7 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects");
 			// Passing false means a missing subkey does not throw.
 			key.DeleteSubKey(guid, false);
+			key.Close();
 		}
 	}
 }

@@ -126,12 +126,14 @@ namespace Velrinia.Application.DownloadAcceleratorManager
         }
 
         /// <summary>
-        /// Returns only once the queue file is missing or empty, polling every 500 ms. A non-empty
+        /// Returns once the queue file is missing or empty, polling every 500 ms. A non-empty
         /// file means earlier links are still pending, so appending now would mix batches.
+        /// After 5 seconds the download program is taken not to be running, and the new links
+        /// are appended to the pending ones, so the next start takes them all.
         /// </summary>
         private static void waitToWrite()
         {
-            while (true)
+            for (int tries = 0; tries < 10; tries++)
             {
                 if (!File.Exists(OUTPUT_FILE_PATH))
                     return;
@@ -176,7 +178,8 @@ namespace Velrinia.Application.DownloadAcceleratorManager
             {
                 // Layout is [referer, cookie, url1, info1, url2, info2, ...], so more than three
                 // elements means at least one url/info pair. Otherwise nothing is written, but the
-                // program is still started.
+                // program is still started. A last url without its info, such as the empty item
+                // after a closing newline, is not written.
                 if (links != null && links.Length > 3)
                 {
                     preOutput();
@@ -188,7 +191,7 @@ namespace Velrinia.Application.DownloadAcceleratorManager
                     // line. The pairs that follow have no Referer or Cookie of their own.
                     writeLink(output, null, null, links[0] as string, links[1] as string);
 
-                    for (int i = 2; i < links.Length; i += 2)
+                    for (int i = 2; i + 1 < links.Length; i += 2)
                         writeLink(output, links[i] as string, links[i + 1] as string, null, null);
 
                     output.Close();
