@@ -31,7 +31,7 @@ namespace Velrinia.Application.DownloadAcceleratorManager
                 {
                     // if failed to get the path from the registry, then try to locate the folder base on the location of the current assembly
 
-                    string dir = Assembly.GetAssembly(typeof( Velrinia.Application.DownloadAcceleratorManager.LinkHandler )).CodeBase;
+                    string dir = Assembly.GetAssembly(typeof(LinkHandler)).CodeBase;
 
                     int p = dir.LastIndexOf('/');
                     if (p == -1)
@@ -86,8 +86,7 @@ namespace Velrinia.Application.DownloadAcceleratorManager
         public static byte[] toByteArray(string str)
         {
             // Characters outside ASCII are written as '?'.
-            System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
-            return asciiEncoding.GetBytes(str);
+            return new System.Text.ASCIIEncoding().GetBytes(str);
         }
 
         private static void writeLink(FileStream output, string url, string info, string referer, string cookie)
@@ -269,13 +268,9 @@ namespace Velrinia.Application.DownloadAcceleratorManager
         // get a property value from a dispatch object
         internal static object getPropertyValue(object dispObject, string property)
         {
-            object ret = null;
-
             Type t = dispObject.GetType();
             // Late-bound IDispatch property get, so any COM object exposing these names works.
-            ret = t.InvokeMember(property, System.Reflection.BindingFlags.GetProperty, null, dispObject, null);
-
-            return ret;
+            return t.InvokeMember(property, System.Reflection.BindingFlags.GetProperty, null, dispObject, null);
         }
     }
 }
