@@ -43,7 +43,7 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 					// The default list applies only when the user key exists but has no value.
 					// Without the key, dlFileExts stays null and no URL matches.
 					object o = key.GetValue("biDlFileExts", null);
-					if(o==null) // if file extenstion not defined
+					if(o==null) // if file extension not defined
 					{
 						dlFileExts = new String[]{"exe","zip","rar","gzip","gz","z","tar","arc","arj","jar","ace","lha","lzh","pak",
 										  "cab","bin","mp3","mp2","wav","wma","avi","mpe","mpg","mpeg","asf","qt","mov","ram","rv","asx","wmv","m2v","viv","fli"};
